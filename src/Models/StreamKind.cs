@@ -1,0 +1,8 @@
+namespace WelbeTia.Models
+{
+public enum StreamKind
+{
+
+    Unknown, Main, Sub
+}
+}
