@@ -41,7 +41,16 @@ namespace WelbeTia.Services
                 yield break;
             }
 
-            var query = vendor.Templates.AsEnumerable();
+            foreach (var item in FilterByModel(vendor.Templates, model))
+            {
+                yield return item;
+            }
+        }
+
+        // Without a model all templates; with one, those that list no model, that model, or "Other".
+        internal static IEnumerable<RtspTemplate> FilterByModel(IEnumerable<RtspTemplate> templates, string? model)
+        {
+            var query = templates;
             if (!string.IsNullOrWhiteSpace(model))
             {
                 var m = model.Trim();
@@ -50,11 +59,7 @@ namespace WelbeTia.Services
                     t.Models.Any(x => x.Equals(m, StringComparison.OrdinalIgnoreCase)) ||
                     t.Models.Any(x => x.Equals("Other", StringComparison.OrdinalIgnoreCase)));
             }
-
-            foreach (var item in query)
-            {
-                yield return item;
-            }
+            return query;
         }
 
         private static CameraVendorDatabase LoadDatabase()

@@ -197,7 +197,7 @@ nezOEu5WBYGuCX/v6bQmwKfCvzRgYZN3O9wo+Bu77tJLP4HYKYataVRDBA==
             {
                 var json = JsonSerializer.Serialize(new { name, key, hardware_id = hwid, major = AppMajor, version = AppVersion });
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
-                using var response = await _sharedHttpClient.PostAsync($"{ServerBaseUrl}/license_activate.php", content, cancellationToken)
+                using var response = await _sharedHttpClient.PostAsync($"{Environment.GetEnvironmentVariable("CAMERAVIEWER_LICENSE_SERVER") ?? ServerBaseUrl}/license_activate.php", content, cancellationToken)
                                                             .ConfigureAwait(false);
                 body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             }

@@ -208,7 +208,7 @@ namespace WelbeTia.ViewModels {
                 }, ct: _cts.Token);
 
                 // Fallback probe of the local class C range
-                var scanTask = _subnetScan.ScanLocalClassCStreamAsync(TimeSpan.FromMilliseconds(600), onDevice: d => {
+                var scanTask = _subnetScan.ScanLocalClassCStreamAsync(TimeSpan.FromMilliseconds(600), onFound: d => {
                     System.Windows.Application.Current.Dispatcher.Invoke(() => {
                         var key = d.IpAddress ?? d.XAddrs.FirstOrDefault() ?? d.EndpointAddress;
                         var existing = !string.IsNullOrWhiteSpace(key)
@@ -301,7 +301,7 @@ namespace WelbeTia.ViewModels {
                     try {
                         var endpoint = device.XAddrs.FirstOrDefault() ?? device.IpAddress;
                         if (!string.IsNullOrWhiteSpace(endpoint)) {
-                            var media = new OnvifMediaClient(endpoint);
+                            var media = new OnvifMediaClient(endpoint, string.Empty, string.Empty);
                             var (mfg, model) = await media.GetDeviceInformationAsync().ConfigureAwait(false);
                             if (!string.IsNullOrWhiteSpace(mfg)) {
                                 var m = mfg!;

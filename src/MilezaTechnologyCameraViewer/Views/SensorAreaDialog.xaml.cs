@@ -91,10 +91,10 @@ namespace WelbeTia.Views
             }
         }
 
-        private static int ComputeNameHash(string rtsp)
-        {
-            try { return Math.Abs((rtsp ?? string.Empty).GetHashCode()); } catch { return 0; }
-        }
+        // Same name as VirtualSensorService's StableHash: first 6 bytes of SHA-256, lower-case hex.
+        private static string ComputeNameHash(string rtsp)
+            => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+                   System.Text.Encoding.UTF8.GetBytes(rtsp ?? ""))[..6]).ToLowerInvariant();
 
         // Try to locate the most recent sensor snapshot file written by the background generator
         private BitmapImage? TryLoadLatestSensorSnapshot(string rtsp)
