@@ -191,6 +191,11 @@ namespace WelbeTia.Services
             return cam.RtspUrl ?? string.Empty;
         }
 
+        // Names the sensor snapshots of a stream (tb_sensor_<hash>_*.jpg); SensorAreaDialog reads them by it.
+        internal static string StableHash(string s)
+            => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+                   System.Text.Encoding.UTF8.GetBytes(s ?? ""))[..6]).ToLowerInvariant();
+
         private sealed class SensorHandle : IDisposable
         {
             private readonly string _rtsp = string.Empty;
@@ -233,10 +238,6 @@ namespace WelbeTia.Services
             private string _cameraTopicSegment = "camera";
             private double _changeTriggerFraction = DEFAULT_CHANGE_PERCENT_TRIGGER;
             private List<WelbeTia.Models.SensorRoi> _sensorRois = new();
-
-            private static string StableHash(string s)
-                => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-                       System.Text.Encoding.UTF8.GetBytes(s ?? ""))[..6]).ToLowerInvariant();
 
             public SensorHandle(LibVLCSharp.Shared.LibVLC libvlc, string rtsp, CameraEntry cam, MqttService mqtt)
             {

@@ -1,10 +1,7 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-
 namespace WelbeTia.Models
 {
     /// <summary>A category tile grouping cameras; raises PropertyChanged so its tile refreshes.</summary>
-    public sealed class CategoryEntry : INotifyPropertyChanged
+    public sealed class CategoryEntry : ObservableModel
     {
         private string _name = string.Empty;
         private string? _imagePath;
@@ -21,14 +18,5 @@ namespace WelbeTia.Models
         public int? GridRows { get => _gridRows; set => Set(ref _gridRows, value); }
         public int? GridColumns { get => _gridColumns; set => Set(ref _gridColumns, value); }
         public bool? IsControlPanelCollapsed { get => _isControlPanelCollapsed; set => Set(ref _isControlPanelCollapsed, value); }
-
-        public event PropertyChangedEventHandler? PropertyChanged;
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
-        {
-            if (Equals(field, value)) return;
-            field = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
     }
 }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace WelbeTia.Models
 {
     /// <summary>A device found by discovery (WS-Discovery or subnet sweep), shown in the Discover dialog.</summary>
-    public sealed class OnvifDeviceInfo : INotifyPropertyChanged
+    public sealed class OnvifDeviceInfo : ObservableModel
     {
         private string? _endpointAddress;
         private string? _hostname;
@@ -44,14 +42,5 @@ namespace WelbeTia.Models
         public string? RtspPreview { get => _rtspPreview; set => Set(ref _rtspPreview, value); }
         public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
         public bool IsSaved { get => _isSaved; set => Set(ref _isSaved, value); }
-
-        public event PropertyChangedEventHandler? PropertyChanged;
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
-        {
-            if (Equals(field, value)) return;
-            field = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
     }
 }

@@ -43,6 +43,16 @@ public class MqttServiceTests
         Assert.Equal(expected, state);
     }
 
+    // Configures the service for the broker on the port and waits until it says it is connected.
+    private static BlockingCollection<bool> ConnectTo(MqttService mqtt, int port)
+    {
+        var states = new BlockingCollection<bool>();
+        mqtt.ConnectionStateChanged += states.Add;
+        mqtt.Configure("127.0.0.1", port);
+        AwaitState(states, true);
+        return states;
+    }
+
     [Fact]
     public async Task Configure_ConnectsAndPublishes_TopicAndPayloadUnchanged()
     {
@@ -51,11 +61,7 @@ public class MqttServiceTests
         var (subscriber, received) = await SubscribeAllAsync(port);
         using var _ = subscriber;
         using var mqtt = new MqttService();
-        var states = new BlockingCollection<bool>();
-        mqtt.ConnectionStateChanged += states.Add;
-
-        mqtt.Configure("127.0.0.1", port);
-        AwaitState(states, true);
+        ConnectTo(mqtt, port);
         await mqtt.PublishAsync("/talmevik/camera-viewer/Cam_1/sensor-triggered", "Cam 1 | change=12.5%");
 
         Assert.True(received.TryTake(out var message, Wait));
@@ -68,10 +74,7 @@ public class MqttServiceTests
         var port = TestHttpServer.FreePort();
         var broker = await StartBrokerAsync(port);
         using var mqtt = new MqttService();
-        var states = new BlockingCollection<bool>();
-        mqtt.ConnectionStateChanged += states.Add;
-        mqtt.Configure("127.0.0.1", port);
-        AwaitState(states, true);
+        var states = ConnectTo(mqtt, port);
 
         await broker.StopAsync();
         broker.Dispose();
@@ -91,10 +94,7 @@ public class MqttServiceTests
         var (subscriber, received) = await SubscribeAllAsync(secondPort);
         using var _ = subscriber;
         using var mqtt = new MqttService();
-        var states = new BlockingCollection<bool>();
-        mqtt.ConnectionStateChanged += states.Add;
-        mqtt.Configure("127.0.0.1", firstPort);
-        AwaitState(states, true);
+        var states = ConnectTo(mqtt, firstPort);
 
         mqtt.Configure("127.0.0.1", secondPort);
         AwaitState(states, false);

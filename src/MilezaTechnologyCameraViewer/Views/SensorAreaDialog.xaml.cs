@@ -91,18 +91,13 @@ namespace WelbeTia.Views
             }
         }
 
-        // Same name as VirtualSensorService's StableHash: first 6 bytes of SHA-256, lower-case hex.
-        private static string ComputeNameHash(string rtsp)
-            => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-                   System.Text.Encoding.UTF8.GetBytes(rtsp ?? ""))[..6]).ToLowerInvariant();
-
         // Try to locate the most recent sensor snapshot file written by the background generator
         private BitmapImage? TryLoadLatestSensorSnapshot(string rtsp)
         {
             try
             {
                 var sensorDir = GetSensorDir();
-                var nameHash = ComputeNameHash(rtsp);
+                var nameHash = VirtualSensorService.StableHash(rtsp);
                 var pattern = $"tb_sensor_{nameHash}_";
                 var files = Directory.GetFiles(sensorDir, pattern + "*.jpg");
                 if (files == null || files.Length == 0) return null;
