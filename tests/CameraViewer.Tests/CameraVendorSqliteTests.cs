@@ -4,11 +4,12 @@ using WelbeTia.Services;
 
 namespace WelbeTia.Tests;
 
-// Job 12: the legacy camera-vendors.json is migrated into SQLite at start.
+// Job 12: the shipped camera-vendors.json is migrated into SQLite at start.
+[Collection("camera-vendors.json")]
 public class CameraVendorSqliteTests
 {
     [Fact]
-    public void AppMigration_SeedsVendorsThatANewInstanceReads()
+    public void AppMigration_SeedsTheShippedCatalogueThatANewInstanceReads()
     {
         var first = new CameraVendorSqliteService();
         File.Delete(first.DatabasePath);
@@ -16,20 +17,19 @@ public class CameraVendorSqliteTests
         // The steps of App.OnStartup.
         first.EnsureCreated();
         Assert.Empty(first.GetVendors());
-        var json = """
-            { "Vendors": [
-                { "Name": "Hikvision", "Templates": [ { "Models": [], "Path": "/Streaming/Channels/101" } ] },
-                { "Name": "INSTAR", "Templates": [ { "Models": ["IN-9408"], "Path": "/11" }, { "Models": ["IN-8015"], "Path": "/8015" }, { "Models": ["Other"], "Path": "/12" } ] } ] }
-            """;
+        var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "camera-vendors.json"));
         first.SeedFromJson(JsonSerializer.Deserialize<CameraVendorDatabase>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!);
 
         var second = new CameraVendorSqliteService();
         second.EnsureCreated();
-        Assert.Equal(new[] { "Hikvision", "INSTAR" }, second.GetVendors().Select(v => v.Name));
-        Assert.Equal(new[] { "IN-9408" }, second.GetVendor("instar")!.Templates[0].Models);
-        Assert.Equal(3, second.FindTemplates("INSTAR").Count());
-        Assert.Equal(new[] { "/11", "/12" }, second.FindTemplates("instar", "IN-9408").Select(t => t.Path));
-        Assert.Empty(second.FindTemplates("Axis"));
-        Assert.Null(second.GetVendor("Axis"));
+        // The catalogue holds the vendors and RTSP paths of camera_rtsp_urls.csv.
+        var csv = new CameraRtspDatabaseService().Entries.Select(e => (e.Vendor, e.PathTemplate)).OrderBy(x => x);
+        Assert.Equal(csv, second.GetVendors().SelectMany(v => v.Templates.Select(t => (v.Name, t.Path))).OrderBy(x => x));
+        Assert.Equal(new[] { "Tapo" }, second.GetVendor("tp-link")!.Templates[0].Models);
+        Assert.Equal(new[] { "/stream1" }, second.FindTemplates("TP-Link", "tapo").Select(t => t.Path));
+        Assert.Empty(second.FindTemplates("TP-Link", "C200"));
+        Assert.Equal(2, second.FindTemplates("Hikvision", "DS-2CD2043").Count());
+        Assert.Empty(second.FindTemplates("Vivotek"));
+        Assert.Null(second.GetVendor("Vivotek"));
     }
 }

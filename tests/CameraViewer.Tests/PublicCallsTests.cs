@@ -5,6 +5,7 @@ using WelbeTia.Services;
 namespace WelbeTia.Tests;
 
 // Job 14: public calls that nothing else in src calls yet.
+[Collection("camera-vendors.json")]
 public class PublicCallsTests
 {
     [Fact]
@@ -26,6 +27,7 @@ public class PublicCallsTests
     public void VendorDatabase_FindTemplates_KeepsGenericOtherAndMatchingModel()
     {
         var json = Path.Combine(AppContext.BaseDirectory, "camera-vendors.json");
+        var shipped = File.ReadAllText(json);
         File.WriteAllText(json, """
             { "vendors": [ { "name": "INSTAR", "templates": [
                 { "models": [], "path": "/11" },
@@ -42,7 +44,7 @@ public class PublicCallsTests
         }
         finally
         {
-            File.Delete(json);
+            File.WriteAllText(json, shipped);
         }
     }
 

@@ -1906,6 +1906,7 @@ namespace WelbeTia.Controls
             cfg.Cameras = vm.SavedCameras.ToList();
             var cs = new ConfigService();
             cs.Save(cfg);
+            AppConfigProvider.RaiseChanged();
 
             // Refresh visible collections so UI updates immediately (do not alter container)
             try { vm.RecomputeVisibleCollections(); vm.OnPropertyChanged("VisibleRootItems"); vm.OnPropertyChanged("IsInCategory"); } catch { }

@@ -46,6 +46,12 @@ namespace WelbeTia.Views
             // do NOT close on single click - allows playback/interaction
         }
 
+        // The player's double-click layer takes the double-click on the video and raises FullscreenRequested
+        private void OnPlayerFullscreenRequested(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
         public void SetRtsp(string uri)
         {
             try
