@@ -16,6 +16,7 @@ public class MqttServiceTests
         var options = new MqttServerOptionsBuilder()
             .WithDefaultEndpoint()
             .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback)
+            .WithDefaultEndpointBoundIPV6Address(IPAddress.None) // only the loopback port that FreePort probed
             .WithDefaultEndpointPort(port)
             .Build();
         var broker = new MqttServerFactory().CreateMqttServer(options);
@@ -87,9 +88,10 @@ public class MqttServiceTests
     [Fact]
     public async Task Reconfigure_MovesTheConnectionToTheNewBroker()
     {
+        // Each broker binds right after its port is probed, so the second probe cannot hand out the first port.
         var firstPort = TestHttpServer.FreePort();
-        var secondPort = TestHttpServer.FreePort();
         using var first = await StartBrokerAsync(firstPort);
+        var secondPort = TestHttpServer.FreePort();
         using var second = await StartBrokerAsync(secondPort);
         var (subscriber, received) = await SubscribeAllAsync(secondPort);
         using var _ = subscriber;
