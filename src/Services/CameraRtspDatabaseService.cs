@@ -126,7 +126,7 @@ namespace WelbeTia.Services
                         if (string.IsNullOrWhiteSpace(vendor) && string.IsNullOrWhiteSpace(model)) continue;
 
                         // Only keep RTSP entries
-                        var scheme = "rtsp"; // default
+                        var scheme = string.IsNullOrWhiteSpace(proto) ? "rtsp" : proto.ToLowerInvariant(); // default rtsp
                         int? port = null;
                         if (!string.IsNullOrWhiteSpace(portStr))
                         {
@@ -141,7 +141,6 @@ namespace WelbeTia.Services
                             if (int.TryParse(first, out var parsed))
                             {
                                 port = parsed;
-                                scheme = "rtsp";
                             }
                             else
                             {

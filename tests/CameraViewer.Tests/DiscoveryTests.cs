@@ -82,12 +82,12 @@ public class DiscoveryTests
 <trt:Profiles token=""{token}""><tt:Name>{name}</tt:Name><tt:VideoEncoderConfiguration>
 <tt:Resolution><tt:Width>{width}</tt:Width><tt:Height>{height}</tt:Height></tt:Resolution></tt:VideoEncoderConfiguration></trt:Profiles>";
 
-    private static string Respond(string request, string profiles)
+    private static string Respond(string request, string profiles, string uriTag = "Uri")
     {
         if (request.Contains("GetDeviceInformation")) return DeviceInformation;
         var body = request.Contains("GetProfiles")
             ? $"<trt:GetProfilesResponse>{profiles}</trt:GetProfilesResponse>"
-            : $"<trt:GetStreamUriResponse><trt:MediaUri xmlns=\"http://www.onvif.org/ver10/schema\"><Uri>rtsp://cam/{Regex.Match(request, "<ProfileToken>(.*?)</ProfileToken>").Groups[1].Value}</Uri></trt:MediaUri></trt:GetStreamUriResponse>";
+            : $"<trt:GetStreamUriResponse><trt:MediaUri xmlns=\"http://www.onvif.org/ver10/schema\"><{uriTag}>rtsp://cam/{Regex.Match(request, "<ProfileToken>(.*?)</ProfileToken>").Groups[1].Value}</{uriTag}></trt:MediaUri></trt:GetStreamUriResponse>";
         return $@"<s:Envelope xmlns:s=""http://www.w3.org/2003/05/soap-envelope"" xmlns:trt=""http://www.onvif.org/ver10/media/wsdl"" xmlns:tt=""http://www.onvif.org/ver10/schema""><s:Body>{body}</s:Body></s:Envelope>";
     }
 
@@ -103,10 +103,12 @@ public class DiscoveryTests
         }
 
         // No names to go by: the highest resolution is the main stream, the lowest the sub stream.
+        // This camera asks every request for its credentials and writes the Uri with the schema prefix.
         var unnamed = Profile("p1", "A", 640, 360) + Profile("p2", "B", 2560, 1440) + Profile("p3", "C", 1280, 720);
-        using (var camera = new TestHttpServer("127.0.0.1", TestHttpServer.FreePort(), r => Respond(r, unnamed)))
+        using (var camera = new TestHttpServer("127.0.0.1", TestHttpServer.FreePort(), r => Respond(r, unnamed, "tt:Uri"), Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret"))))
         {
             var client = new OnvifMediaClient(camera.Url + "onvif/device_service", "admin", "secret");
+            Assert.Equal(("INSTAR", "IN-9408"), await client.GetDeviceInformationAsync());
             Assert.Equal(("rtsp://cam/p2", "rtsp://cam/p1"), await client.GetMainAndSubStreamUrisAsync());
         }
     }

@@ -7,12 +7,13 @@ using System.Text;
 
 namespace WelbeTia.Tests;
 
-/// <summary>A small HTTP responder for the tests: answers every request with what <c>respond</c> returns for its body.</summary>
+/// <summary>A small HTTP responder for the tests: answers every request with what <c>respond</c> returns for its body.
+/// With <c>basicAuth</c> set, a request without that Basic token gets 401.</summary>
 internal sealed class TestHttpServer : IDisposable
 {
     private readonly HttpListener _listener = new();
 
-    public TestHttpServer(string host, int port, Func<string, string> respond)
+    public TestHttpServer(string host, int port, Func<string, string> respond, string? basicAuth = null)
     {
         Url = $"http://{host}:{port}/";
         _listener.Prefixes.Add(Url);
@@ -23,6 +24,12 @@ internal sealed class TestHttpServer : IDisposable
             {
                 HttpListenerContext context;
                 try { context = await _listener.GetContextAsync(); } catch { return; }
+                if (basicAuth != null && context.Request.Headers["Authorization"] != "Basic " + basicAuth)
+                {
+                    context.Response.StatusCode = 401;
+                    context.Response.Close();
+                    continue;
+                }
                 using var reader = new StreamReader(context.Request.InputStream);
                 var body = Encoding.UTF8.GetBytes(respond(await reader.ReadToEndAsync()));
                 context.Response.ContentType = "application/soap+xml";

@@ -831,7 +831,9 @@ namespace WelbeTia.Controls
                 };
                 foreach (var p in paths)
                 {
-                    var b = new UriBuilder(baseUri) { Path = p };
+                    var parts = p.Split('?', 2);
+                    var b = new UriBuilder(baseUri) { Path = parts[0] };
+                    if (parts.Length > 1) b.Query = parts[1];
                     candidates.Add(b.Uri);
                 }
             }

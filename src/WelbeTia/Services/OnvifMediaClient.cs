@@ -64,14 +64,9 @@ namespace WelbeTia.Services
             resp.EnsureSuccessStatusCode();
             var text = await resp.Content.ReadAsStringAsync();
 
-            var idx = text.IndexOf("<Uri>", StringComparison.OrdinalIgnoreCase);
-            var end = text.IndexOf("</Uri>", StringComparison.OrdinalIgnoreCase);
-            if (idx >= 0 && end > idx)
-            {
-                idx += "<Uri>".Length;
-                return text.Substring(idx, end - idx).Trim();
-            }
-            return null;
+            var doc = new XmlDocument();
+            doc.LoadXml(text);
+            return doc.SelectSingleNode("//*[local-name()='Uri']")?.InnerText?.Trim();
         }
 
         /// <summary>
@@ -144,7 +139,10 @@ namespace WelbeTia.Services
   </s:Body>
 </s:Envelope>";
                 using var content = new StringContent(soapBody, Encoding.UTF8, "application/soap+xml");
-                using var resp = await _http.PostAsync(BaseAddress, content);
+                using var req = new HttpRequestMessage(HttpMethod.Post, BaseAddress) { Content = content };
+                if (!string.IsNullOrWhiteSpace(_authToken))
+                    req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", _authToken);
+                using var resp = await _http.SendAsync(req);
                 if (!resp.IsSuccessStatusCode) return (null, null);
                 var text = await resp.Content.ReadAsStringAsync();
                 // Parse <Manufacturer> and <Model> from SOAP response
@@ -167,7 +165,10 @@ namespace WelbeTia.Services
   </s:Body>
 </s:Envelope>";
             using var content = new StringContent(profilesBody, Encoding.UTF8, "application/soap+xml");
-            using var resp = await _http.PostAsync(BaseAddress, content);
+            using var req = new HttpRequestMessage(HttpMethod.Post, BaseAddress) { Content = content };
+            if (!string.IsNullOrWhiteSpace(_authToken))
+                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", _authToken);
+            using var resp = await _http.SendAsync(req);
             resp.EnsureSuccessStatusCode();
             var text = await resp.Content.ReadAsStringAsync();
 
