@@ -88,7 +88,7 @@ public class ConfigTests
         var dll = Directory.GetFiles(Path.Combine(src, "bin"), "CameraViewer.dll", SearchOption.AllDirectories).First();
         var pages = ReadCompiledPages(dll);
 
-        var startupUri = XDocument.Load(Path.Combine(src, "CameraViewer", "App.xaml")).Root!.Attribute("StartupUri")!.Value;
+        var startupUri = XDocument.Load(Path.Combine(src, "App.xaml")).Root!.Attribute("StartupUri")!.Value;
         Assert.Contains(Path.ChangeExtension(startupUri, ".baml").ToLowerInvariant(), pages);
 
         var declared = Directory.GetFiles(src, "*.xaml", SearchOption.AllDirectories)
