@@ -1,0 +1,7 @@
+namespace WelbeTia.Services
+{
+    public interface IArpService
+    {
+        string? TryGetMac(string ipAddress);
+    }
+}
