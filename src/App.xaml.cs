@@ -51,12 +51,9 @@ public partial class App : Application
 		{
 			var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 			var oldDir = Path.Combine(appData, "WelbeTia");
-			var oldDir2 = Path.Combine(appData, "WelbeTia");
 			var newDir = Path.Combine(appData, "CameraViewer");
 			if (Directory.Exists(oldDir) && !Directory.Exists(newDir))
 				Directory.Move(oldDir, newDir);
-			if (Directory.Exists(oldDir2) && !Directory.Exists(newDir))
-				Directory.Move(oldDir2, newDir);
 		}
 		catch { }
 

@@ -126,9 +126,8 @@ namespace WelbeTia.Controls
                     {
                         var src = path;
                         var inTarget = src.StartsWith(targetDir, StringComparison.OrdinalIgnoreCase);
-                        var legacyDir1 = Path.Combine(appData, "WelbeTia", "images");
-                        var legacyDir2 = Path.Combine(appData, "WelbeTia", "images");
-                        var inLegacy = src.StartsWith(legacyDir1, StringComparison.OrdinalIgnoreCase) || src.StartsWith(legacyDir2, StringComparison.OrdinalIgnoreCase);
+                        var legacyDir = Path.Combine(appData, "WelbeTia", "images");
+                        var inLegacy = src.StartsWith(legacyDir, StringComparison.OrdinalIgnoreCase);
                         if (!inTarget)
                         {
                             var ext = Path.GetExtension(src);

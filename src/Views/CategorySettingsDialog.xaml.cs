@@ -102,10 +102,8 @@ namespace WelbeTia.Views
                         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                         var currentPerUserOld = Path.Combine(appData, "CameraViewer", "images");
                         var currentPerUserOldBak = Path.Combine(appData, "WelbeTia", "images");
-                        var currentPerUserOldBak2 = Path.Combine(appData, "WelbeTia", "images");
                         if (_initial.ImagePath!.StartsWith(currentPerUserOld, StringComparison.OrdinalIgnoreCase)
-                            || _initial.ImagePath!.StartsWith(currentPerUserOldBak, StringComparison.OrdinalIgnoreCase)
-                            || _initial.ImagePath!.StartsWith(currentPerUserOldBak2, StringComparison.OrdinalIgnoreCase))
+                            || _initial.ImagePath!.StartsWith(currentPerUserOldBak, StringComparison.OrdinalIgnoreCase))
                         {
                             try { File.Delete(_initial.ImagePath!); } catch { }
                         }

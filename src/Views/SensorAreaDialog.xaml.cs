@@ -82,8 +82,7 @@ namespace WelbeTia.Views
             try
             {
                 var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                var sensorDir = System.IO.Path.Combine(System.IO.Path.Combine(appData, "CameraViewer"), "SensorSnapshots");
-                return sensorDir;
+                return System.IO.Path.Combine(System.IO.Path.Combine(appData, "CameraViewer"), "SensorSnapshots");
             }
             catch
             {
