@@ -165,11 +165,11 @@ namespace WelbeTia.Controls
             UpdateCameraName();
 
             // Initialize health/watchdog infrastructure
-            _watchdog = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(MAX_CACHE_MS + _rng.Next(0, MIN_CACHE_MS)) }; // 2000-2400ms with jitter
+            _watchdog = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2000 + _rng.Next(0, 400)) }; // 2000-2400ms with jitter
             _watchdog.Tick += OnWatchdogTick;
             _watchdog.Start();
 
-            _latencyMonitorTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(5000 + _rng.Next(0, MAX_CACHE_MS)) }; // 5000-7000ms with jitter
+            _latencyMonitorTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(5000 + _rng.Next(0, 2000)) }; // 5000-7000ms with jitter
             _latencyMonitorTimer.Tick += OnLatencyMonitorTick;
             _latencyMonitorTimer.Start();
 

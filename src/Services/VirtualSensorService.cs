@@ -211,7 +211,7 @@ namespace WelbeTia.Services
             private int _networkCachingMs = 600;
 
             private int _notPlayingTicks = 0;
-            private int _restartAfterTicks = 10;
+            private int _restartAfterTicks = RESTART_INITIAL_TICKS;
             private const int RESTART_INITIAL_TICKS = 10;
             private const int RESTART_MAX_TICKS = 120;
 
