@@ -122,6 +122,6 @@ public partial class App : Application
 				}
 			}
 		}
-		catch { }
+		catch (Exception ex) { Services.LogService.Add(ex); }
 	}
 }

@@ -754,10 +754,10 @@ namespace WelbeTia.Controls
         {
             // Parse basic URI or fallback "host/path || host:port/path"
             Uri baseUri;
-            if (!Uri.TryCreate(input, UriKind.Absolute, out baseUri!))
+            if (!input.Contains("://") || !Uri.TryCreate(input, UriKind.Absolute, out baseUri!))
             {
                 var tmp = input.Trim().TrimStart('/');
-                var ub = new UriBuilder("rtsp", tmp, 554);
+                var ub = new UriBuilder("rtsp://" + tmp);
                 baseUri = ub.Uri;
             }
 
@@ -1327,7 +1327,7 @@ namespace WelbeTia.Controls
             }
 
             try { if (cache < 100) TrySetHealthIcon(System.Windows.Media.Brushes.Orange); } catch { }
-            SetStatusText($"Buffering {cache}%");
+            SetStatusText(cache < 100 ? $"Buffering {cache}%" : string.Empty);
             _lastBufferingUtc = DateTime.UtcNow;
             _lastBufferLevel = cache;
 

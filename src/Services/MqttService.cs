@@ -100,7 +100,8 @@ namespace WelbeTia.Services
                     try
                     {
                         await client.ConnectAsync(options, ct).ConfigureAwait(false);
-                        RaiseConnectionState(true);
+                        // A client dropped by Configure or Dispose while connecting is not said to be connected.
+                        if (ReferenceEquals(client, _client)) RaiseConnectionState(true);
                     }
                     catch { }
                 }

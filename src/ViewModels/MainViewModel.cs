@@ -188,7 +188,7 @@ namespace WelbeTia.ViewModels {
                         var key = d.IpAddress ?? d.XAddrs.FirstOrDefault() ?? d.EndpointAddress;
                         var existing = !string.IsNullOrWhiteSpace(key)
                             ? DiscoveredDevices.FirstOrDefault(x =>
-                                string.Equals(x.IpAddress, d.IpAddress, StringComparison.OrdinalIgnoreCase) ||
+                                (d.IpAddress != null && string.Equals(x.IpAddress, d.IpAddress, StringComparison.OrdinalIgnoreCase)) ||
                                 (x.XAddrs.Count > 0 && d.XAddrs.Count > 0 && string.Equals(x.XAddrs[0], d.XAddrs[0], StringComparison.OrdinalIgnoreCase)))
                             : null;
                         var target = existing ?? d;
@@ -213,7 +213,7 @@ namespace WelbeTia.ViewModels {
                         var key = d.IpAddress ?? d.XAddrs.FirstOrDefault() ?? d.EndpointAddress;
                         var existing = !string.IsNullOrWhiteSpace(key)
                             ? DiscoveredDevices.FirstOrDefault(x =>
-                                string.Equals(x.IpAddress, d.IpAddress, StringComparison.OrdinalIgnoreCase) ||
+                                (d.IpAddress != null && string.Equals(x.IpAddress, d.IpAddress, StringComparison.OrdinalIgnoreCase)) ||
                                 (x.XAddrs.Count > 0 && d.XAddrs.Count > 0 && string.Equals(x.XAddrs[0], d.XAddrs[0], StringComparison.OrdinalIgnoreCase)))
                             : null;
                         var target = existing ?? d;
@@ -368,9 +368,9 @@ namespace WelbeTia.ViewModels {
             try {
                 var disp = System.Windows.Application.Current?.Dispatcher;
                 if (disp != null && !disp.CheckAccess()) { disp.InvokeAsync(TryMarkSavedInDiscovered); return; }
-                // Debounce repeated calls: if running, mark dirty and return
+                // Debounce repeated calls: if running, mark dirty and return; if the run ended meanwhile, start anew
                 var prev = Interlocked.CompareExchange(ref _markSavedState, 1, 0);
-                if (prev != 0) { Interlocked.Exchange(ref _markSavedState, 2); return; }
+                if (prev != 0 && (Interlocked.CompareExchange(ref _markSavedState, 2, 1) != 0 || Interlocked.CompareExchange(ref _markSavedState, 1, 0) != 0)) return;
 
                 if (AppConfigProvider.Current == null) { Interlocked.Exchange(ref _markSavedState, 0); return; }
 

@@ -86,11 +86,11 @@ namespace WelbeTia.Views
                         }
                         catch
                         {
-                            try { File.Copy(chosenPath!, dst, true); } catch { }
+                            try { File.Copy(chosenPath!, dst, true); } catch { dst = chosenPath!; }
                         }
                         savedPath = dst;
                     }
-                    catch { }
+                    catch { savedPath = chosenPath; }
                 }
 
                 // If we replaced the image, remove the old per-user file (when it exists

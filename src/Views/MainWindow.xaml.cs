@@ -1134,6 +1134,7 @@ namespace WelbeTia
                         _vm.OnPropertyChanged(nameof(_vm.VisibleDashboardRtspUris));
                         _vm.OnPropertyChanged(nameof(_vm.VisibleRootItems));
                         PersistConfig();
+                        RefreshCategoryMqttConnections();
                     }
                 }
             }

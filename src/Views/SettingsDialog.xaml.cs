@@ -624,12 +624,14 @@ namespace WelbeTia.Views
                             WorkingDirectory = appFolder
                         };
                         System.Diagnostics.Process.Start(psi);
+                        System.Windows.Application.Current.Shutdown();
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        UpdateButton.Content = "Update";
+                        UpdateButton.IsEnabled = true;
+                        System.Windows.MessageBox.Show(this, "Die Installation konnte nicht gestartet werden:\n" + ex.Message, "Update", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
-
-                    System.Windows.Application.Current.Shutdown();
                 }
                 else
                 {
