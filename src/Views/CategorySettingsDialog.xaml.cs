@@ -86,7 +86,7 @@ namespace WelbeTia.Views
                         }
                         catch
                         {
-                            try { File.Copy(chosenPath!, dst, true); } catch { dst = chosenPath!; }
+                            File.Copy(chosenPath!, dst, true);
                         }
                         savedPath = dst;
                     }
